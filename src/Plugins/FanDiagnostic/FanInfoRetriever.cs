@@ -1,14 +1,11 @@
 using System.Runtime.InteropServices;
 using DCF.Common.Models;
-using DCF.DTOs;
 using DCF.Interfaces;
 using Torritix.TechHub.Common;
 using Torritix.TechHub.DiagnosticResults;
 using Torritix.TechHub.Plugins.CommonPlatformServices.Interfaces;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
-using Torritix.TechHub.Sdk.Common.Utilities.Security;
 using Torritix.TechHub.Sdk.Exceptions;
-using Torritix.TechHub.Sdk.Metadata;
 using Torritix.TechHub.TelemetryData;
 
 namespace Torritix.TechHub.Plugins;
