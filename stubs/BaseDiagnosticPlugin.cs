@@ -5,6 +5,7 @@ using Google.Protobuf.WellKnownTypes;
 using Torritix.Client.Framework.Common.Annotations;
 using Torritix.Common.DiagWrapper.Helper;
 using Torritix.TechHub.Common;
+using Torritix.TechHub.Common.Utilities.Helpers;
 using Torritix.TechHub.DiagnosticResults;
 using Torritix.TechHub.Metadata;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
@@ -21,7 +22,6 @@ namespace Torritix.TechHub.Common.Utilities.BaseClasses
 {
     public abstract class BaseDiagnosticPlugin(string logId, Guid diagnosticGuid)
     {
-        private const int CancelledCode = 2, PassedCode = 0;
         protected IDtpLog _log = new ConsoleLog(logId);
 
         public abstract List<CommodityDataCommonFormat> CollectData(CancellationToken cancellationToken);
@@ -78,8 +78,8 @@ namespace Torritix.TechHub.Common.Utilities.BaseClasses
             CancellationToken token)
         {
             var last = wrapper.GetResultList().LastOrDefault(r => r.TestCase == testCase);
-            data.Result = token.IsCancellationRequested || last?.ResultCode == CancelledCode ? ResultType.Cancelled
-                : last?.ResultCode == PassedCode ? ResultType.Pass
+            data.Result = token.IsCancellationRequested || last?.ResultCode == DiagResultInfo.Cancelled ? ResultType.Cancelled
+                : last?.ResultCode == DiagResultInfo.Passed ? ResultType.Pass
                 : ResultType.Fail;
             data.ResultKey = GetMappedResultKey(data.Result);
             data.ErrorCodeDescription = last?.Description ?? string.Empty;

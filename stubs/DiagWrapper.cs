@@ -1,13 +1,13 @@
 // Stand-in for the native fan diagnostic engine: it tests the fans of the simulated machine (SimulatedFan)
 // by checking each fan's current speed against its nominal speed and tolerance.
 using Torritix.Common.DiagWrapper.Helper;
+using Torritix.TechHub.Common.Utilities.Helpers;
 using Torritix.TechHub.Plugins.CommonPlatformServices;
 
 namespace FanDiag;
 
 public class DiagWrapper
 {
-    private const int Passed = 0, Failed = 1, Cancelled = 2;
     private readonly List<(int, string, int, string, string)> _results = [];
     private volatile bool _cancel;
 
@@ -22,7 +22,7 @@ public class DiagWrapper
         var fan = SimulatedFan.Load().FirstOrDefault(f => f.Sensor == sensor);
         if (fan == null)
         {
-            _results.Add((testCase, itemId, Failed, "FanNotFound", "Fan not found"));
+            _results.Add((testCase, itemId, DiagResultInfo.Failed, "FanNotFound", "Fan not found"));
             return false;
         }
 
@@ -30,12 +30,12 @@ public class DiagWrapper
         var passed = false;
         if (_cancel)
         {
-            _results.Add((testCase, itemId, Cancelled, "Cancelled", "Test cancelled"));
+            _results.Add((testCase, itemId, DiagResultInfo.Cancelled, "Cancelled", "Test cancelled"));
         }
         else
         {
             passed = Math.Abs(fan.CurrentSpeed - fan.NominalSpeed) * 100 <= fan.NominalSpeed * fan.Tolerance;
-            _results.Add((testCase, itemId, passed ? Passed : Failed, passed ? "" : "SpeedOutOfTolerance",
+            _results.Add((testCase, itemId, passed ? DiagResultInfo.Passed : DiagResultInfo.Failed, passed ? "" : "SpeedOutOfTolerance",
                 $"{fan.Name}: {fan.CurrentSpeed} RPM, nominal {fan.NominalSpeed} RPM +/- {fan.Tolerance}%"));
         }
 

@@ -29,8 +29,10 @@ namespace Torritix.TechHub.Common.Utilities.Helpers
 {
     using Torritix.Common.DiagWrapper.Helper;
 
-    // ResultCode: 0 passed, 1 failed, 2 cancelled.
-    public record DiagResultInfo(int TestCase, string ItemId, int ResultCode, string ErrorCode, string Description);
+    public record DiagResultInfo(int TestCase, string ItemId, int ResultCode, string ErrorCode, string Description)
+    {
+        public const int Passed = 0, Failed = 1, Cancelled = 2;
+    }
 
     public abstract class EmptyDiagWrapperHelper : IDiagWrapperHelper
     {
