@@ -80,6 +80,19 @@ public class FanDiagnosticTests
     }
 
     [Fact]
+    public async Task RunFanDiag_FailingDuringTheTestIsATestExceptionWithSmisRestored()
+    {
+        var platform = new SimulatedPlatform();
+        var updates = new Updates { OnReport = u => { if (u.Progress == 50 && !u.IsDiagnosticCompleted) throw new InvalidOperationException(); } };
+
+        var result = Assert.Single(await RunAsync(new FanDiagnostic(new Agent(platform)), ["Fan_ProcessorFan_0"], updates));
+
+        Assert.False(result.Data.OverallResult.Result);
+        Assert.Equal(ResultType.TestException, updates[^1].Result);
+        Assert.False(platform.HardwareSMIsDisabled);
+    }
+
+    [Fact]
     public async Task WithoutPlatformServices_TestIsATestErrorAndTelemetryIsEmpty()
     {
         var plugin = new FanDiagnostic(new Agent());

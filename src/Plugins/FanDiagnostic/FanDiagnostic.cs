@@ -302,6 +302,7 @@ public class FanDiagnostic : BaseDiagnosticPlugin
                 //// Overall result logic
                 result.OverallResult.ResultString = EvaluateOverallResult([progressData.ResultKey]).Result;
                 result.OverallResult.Result = EvaluateOverallResult([progressData.ResultKey]).PassFlag;
+                TryRestoreSmi();
                 _log.Error(ErrorMessage);
                 _log.Debug(progressData.ErrorCodeDescription);
             }
