@@ -26,9 +26,9 @@ namespace Torritix.TechHub.Plugins
                 .ToList();
         }
 
-        public override bool Run(int testCase, string itemId, RunTestCallback RunTestcb)
+        public override bool Run(int testCase, string itemId, RunTestCallback callback)
         {
-            return _wrapper.RunTest(testCase, itemId, RunTestcb);
+            return _wrapper.RunTest(testCase, itemId, callback);
         }
 
         public override string GetResultsString()

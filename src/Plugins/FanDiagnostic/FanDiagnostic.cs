@@ -264,9 +264,9 @@ public class FanDiagnostic : BaseDiagnosticPlugin
                     return result;
                 }
 
-                RunTestCallback runTestcb = new RunTestCallback(CbdData =>
+                RunTestCallback runTestCallback = new RunTestCallback(percentDone =>
                 {
-                    HandleDiagnosticProgressUpdate(CbdData, progressData);
+                    HandleDiagnosticProgressUpdate(percentDone, progressData);
                     if (progressData.Progress != 100)
                     {
                         progressData.OverallProgress = lastOverallProgressReported +
@@ -277,7 +277,7 @@ public class FanDiagnostic : BaseDiagnosticPlugin
                     }
                 });
 
-                FanWrapper.Run((int)diagnosticType, GetItemIdMappedValue(itemId), runTestcb);
+                FanWrapper.Run((int)diagnosticType, GetItemIdMappedValue(itemId), runTestCallback);
                 ProcessDiagnosticResult((int)diagnosticType, FanWrapper, progressData, cancellationToken);
                 progressData.StatusCode = "D0501";
 

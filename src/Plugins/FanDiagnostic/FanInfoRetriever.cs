@@ -58,8 +58,8 @@ public class FanInfoRetriever : IFanInfoRetriever
 
     private bool Validate(string itemId)
     {
-        List<string> fansInPaylaod = CreateFanFromIds();
-        return fansInPaylaod?.Contains(itemId) ?? false;
+        List<string> fansInPayload = CreateFanFromIds();
+        return fansInPayload?.Contains(itemId) ?? false;
     }
     public List<CommodityDataCommonFormat> CollectData(CancellationToken cancellationToken)
     {
