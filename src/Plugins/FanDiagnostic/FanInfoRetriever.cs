@@ -89,7 +89,7 @@ public class FanInfoRetriever : IFanInfoRetriever
         }
         catch (Exception ex)
         {
-            _log.Error("Failure executing the Fan Telemetry Data Collection.").Debug(ex, "CollectData");
+            _log.Error(FanDiagnostic.CollectErrorMessage).Debug(ex, "CollectData");
             return new();
         }
     }
@@ -145,7 +145,7 @@ public class FanInfoRetriever : IFanInfoRetriever
         }
         catch (Exception ex)
         {
-            _log.Error("Failure during the Fan diagnostic").Debug(ex, "GetAllFanInfo: An exception occurred.");
+            _log.Error(FanDiagnostic.ErrorMessage).Debug(ex, "GetAllFanInfo: An exception occurred.");
         }
         return null;
     }
