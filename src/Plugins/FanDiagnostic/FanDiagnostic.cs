@@ -75,7 +75,7 @@ public class FanDiagnostic : BaseDiagnosticPlugin
 
         if (_cps == null)
         {
-            throw new Sdk.Exceptions.UnavailablePluginDependencyException("The CPS cannot be resolved."); 
+            throw new UnavailablePluginDependencyException("The CPS cannot be resolved."); 
         }
 
         _retriever = new Lazy<IFanInfoRetriever>(() => new FanInfoRetriever(_log, _cps));
